@@ -139,7 +139,8 @@ namespace FilesDirect
             string command = mode == "verb" ? "--gather " : "";
             var start = Engine_("open --app " + command + "--paths-stdin");
             start.RedirectStandardInput = true;
-            var process = Process.Start(start);
+            // Disposing the process object releases its handle; the engine runs on.
+            using (var process = Process.Start(start))
             // Closing the stream ends the engine's input, which tells it the list is complete. The
             // method does not wait for the engine to exit.
             using (Stream input = process.StandardInput.BaseStream)
@@ -160,7 +161,7 @@ namespace FilesDirect
         // Starts the engine and does not wait.
         public static void Start(string words)
         {
-            try { Process.Start(Engine_(words)); }
+            try { Process.Start(Engine_(words)).Dispose(); }
             catch (Exception) {}
         }
 
