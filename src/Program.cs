@@ -113,7 +113,7 @@ namespace FilesDirect
             return HandOver("send", paths);
         }
 
-        private static ProcessStartInfo Engine_(string words)
+        private static ProcessStartInfo EngineStart(string words)
         {
             return new ProcessStartInfo
             {
@@ -137,7 +137,7 @@ namespace FilesDirect
             // Only the file-manager verb asks the engine to gather the selection; "sendto" and the
             // tray dialogs send at once.
             string command = mode == "verb" ? "--gather " : "";
-            var start = Engine_("open --app " + command + "--paths-stdin");
+            var start = EngineStart("open --app " + command + "--paths-stdin");
             start.RedirectStandardInput = true;
             // Disposing the process object releases its handle; the engine runs on.
             using (var process = Process.Start(start))
@@ -161,21 +161,21 @@ namespace FilesDirect
         // Starts the engine and does not wait.
         public static void Start(string words)
         {
-            try { Process.Start(Engine_(words)).Dispose(); }
+            try { Process.Start(EngineStart(words)).Dispose(); }
             catch (Exception) {}
         }
 
         // Starts the engine, does not wait, and returns its process. null if it cannot start.
         public static Process StartKept(string words)
         {
-            try { return Process.Start(Engine_(words)); }
+            try { return Process.Start(EngineStart(words)); }
             catch (Exception) { return null; }
         }
 
         // Runs the engine, keeps its output and exit code.
         public static string Run(string words, out int status)
         {
-            var start = Engine_(words);
+            var start = EngineStart(words);
             start.RedirectStandardOutput = true;
             try
             {
