@@ -11,7 +11,7 @@ namespace FilesDirect
     // the engine listening while it runs.
     internal sealed class Tray : ApplicationContext
     {
-        private readonly System.Windows.Forms.NotifyIcon icon = new System.Windows.Forms.NotifyIcon();
+        private readonly NotifyIcon icon = new NotifyIcon();
         private readonly ContextMenuStrip menu = new ContextMenuStrip();
         private readonly SynchronizationContext ui;
         /// <summary>
@@ -60,7 +60,7 @@ namespace FilesDirect
             icon.Visible = true;
 
             // The installer and the quit command set this event to close the tray.
-            ThreadPool.RegisterWaitForSingleObject(quitSignal, delegate { ui.Post(delegate { Quit(); }, null); }, null, -1, true);
+            ThreadPool.RegisterWaitForSingleObject(quitSignal, delegate { ui.Post(delegate { Quit(); }, null); }, null, Timeout.Infinite, true);
 
             // A packaged copy registers its context menu through its package.
             if (!Program.Packaged)
