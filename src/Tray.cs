@@ -156,15 +156,14 @@ namespace FilesDirect
             if (MessageBox.Show("Remove Files Direct? This takes \"Send with Files Direct\" out of the right-click menu and Send to, and removes the app. Files you sent or received stay where they are.",
                 "Files Direct", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
-            var directory = Path.GetDirectoryName(Application.ExecutablePath);
-            string script = Path.Combine(directory, "unins000.exe");
+            string uninstaller = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "unins000.exe");
             try
             {
                 // Started directly and not waited for, so the tray can exit and release files the
                 // uninstaller has to remove.
-                var process = new ProcessStartInfo(script, "/SILENT");
-                process.UseShellExecute = false;
-                Process.Start(process);
+                var start = new ProcessStartInfo(uninstaller, "/SILENT");
+                start.UseShellExecute = false;
+                Process.Start(start);
             }
             catch (Exception)
             {
