@@ -136,8 +136,8 @@ namespace FilesDirect
 
             // Only the file-manager verb asks the engine to gather the selection; "sendto" and the
             // tray dialogs send at once.
-            string command = mode == "verb" ? "--gather " : "";
-            var start = EngineStart("open --app " + command + "--paths-stdin");
+            string gather = mode == "verb" ? "--gather " : "";
+            var start = EngineStart("open --app " + gather + "--paths-stdin");
             start.RedirectStandardInput = true;
             // Disposing the process object releases its handle; the engine runs on.
             using (var process = Process.Start(start))
